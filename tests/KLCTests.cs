@@ -18,10 +18,13 @@ namespace JLC.Tests
     {
         private readonly KLC form = new KLC();
         private readonly string dir = Path.Combine(Path.GetTempPath(), "jlc-" + Guid.NewGuid().ToString("N"));
+        /// <summary>The CONFIG.txt that the file dialogs are pointed at.</summary>
+        private readonly string path;
 
         public KLCTests()
         {
             Directory.CreateDirectory(dir);
+            path = Path.Combine(dir, "CONFIG.txt");
             form.Show();
             Application.DoEvents();
         }
@@ -66,7 +69,6 @@ namespace JLC.Tests
 
         private string Read(string content, bool cancel = false)
         {
-            string path = Path.Combine(dir, "CONFIG.txt");
             File.WriteAllText(path, content + "\r\n");
             form.ReadCFG.FileName = path;
             Answer(form.ReadFile.PerformClick, cancel);
@@ -166,7 +168,6 @@ namespace JLC.Tests
         [Fact]
         public void Store_WritesThePreviewLineAndHintsOnce()
         {
-            string path = Path.Combine(dir, "CONFIG.txt");
             form.SaveCFG.FileName = path;
             form.R1.Value = 7;
             Assert.Equal(2, Answer(form.Generate.PerformClick).Count);
@@ -180,7 +181,6 @@ namespace JLC.Tests
         [Fact]
         public void Store_CancelLeavesTheFileAsItWas()
         {
-            string path = Path.Combine(dir, "CONFIG.txt");
             File.WriteAllText(path, "19200,1,8,10,1,8,50,10,85,25,3,1");
             form.SaveCFG.FileName = path;
             Answer(form.Generate.PerformClick, cancel: true);
