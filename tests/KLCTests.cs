@@ -200,6 +200,19 @@ namespace JLC.Tests
             Assert.False(form.ratiobutton.Checked);
             Assert.Equal(new decimal[] { 10, 85, 2, 5 }, new[] { form.Pinion.Value, form.Maingear.Value, form.HZR01.Value, form.HZR001.Value });
             Assert.True(form.HPW.Checked && form.LogStop.Checked && form.Reset.Checked);
+
+            // A second read shows its own baud as well.
+            Read("57600,0,0,6,2,1,0,0,0,0,1,0");
+            Assert.Equal("57600", form.Baudrate.Text);
+        }
+
+        [Fact]
+        public void Read_KeepsEachLongFieldToItself()
+        {
+            Read("Dies ist keine Konfiguration, sondern eine Notiz zum Flug.");
+            // Eight characters fill the buffer; none of them may reach the next field.
+            Assert.Equal("19200,1,8,10,2,3,37,0,0,0,1,0", Read("00019200,1,8,10,2,3,37,0,0,0,1,0"));
+            Assert.Equal("19200", form.Baudrate.Text);
         }
 
         [Fact]
